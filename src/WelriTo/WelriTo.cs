@@ -71,6 +71,13 @@ namespace WelriTo
 
     public string LeftMenuTitle { get { return "G-Rebels"; } }
 
+    public void Init(PluginManager pluginManager)
+    {
+      Settings = this.ReadCommonSettings("WelriTo", () => new BelbeRioSettings());
+      _bridge = new Bridge(Settings.Bridge, msg => SimHub.Logging.Current.Info("WelriTo: " + msg));
+      StartAll();
+    }
+
     /// <summary>
     /// Start is skipped while disabled, so Apply never reopens the UDP port for a disabled plugin.
     /// </summary>

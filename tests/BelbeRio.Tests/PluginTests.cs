@@ -65,8 +65,8 @@ namespace BelbeRio.Tests
             Assert.Equal(-10, Udp.Float(first, Loop.Heave));
 
             _loop.Send(Udp.Expanded(6, slots));
-            Udp.Until(() => (int)Property("Expanded.Int13") == 6);
-            Assert.True((double)Property("Weapons.PrimaryImpulse") > 0.9);
+            Udp.Until(() => (double)Property("Weapons.PrimaryImpulse") > 0.9);
+            Assert.Equal(6, Property("Expanded.Int13"));
             Assert.Equal("Expanded", Property("Bridge.Layout"));
             Assert.Equal(0.25, Property("Input.Forward"));
             Assert.Equal(-0.5, Property("Input.Vertical"));

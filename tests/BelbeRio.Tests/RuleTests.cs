@@ -14,7 +14,7 @@ namespace BelbeRio.Tests
             Assert.Equal(TelemetryLayout.Srs, legacy.Layout);
             Assert.Equal(12, legacy.Pitch);
 
-            byte[] data = Udp.Srs(SrsPacket.AlignedLength, 12, 6, 7, 100, 40, float.NaN);
+            byte[] data = Udp.Srs(SrsPacket.AlignedLength, 12, 0, 0, 100, 40, float.NaN);
             Assert.True(SrsPacket.TryParse(data, data.Length, out expanded));
             Assert.Equal(TelemetryLayout.Expanded, expanded.Layout);
             Assert.Equal(12, expanded.Pitch);

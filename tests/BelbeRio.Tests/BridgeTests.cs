@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Threading;
 using BelbeRio.Core;
 using Xunit;
@@ -87,7 +88,10 @@ namespace BelbeRio.Tests
                 Assert.Equal(-10, Udp.Float(loop.Next(), Loop.Pitch));
                 loop.Send(Udp.Legacy(20));
                 Assert.Equal(-15, Udp.Float(loop.Next(), Loop.Pitch));
+                Stopwatch held = Stopwatch.StartNew();
                 Assert.Equal(-20, Udp.Float(loop.Next(), Loop.Pitch));
+                // the real frame is due half a period (about 15 ms) later, not when the 100 ms wait ends
+                Assert.InRange(held.ElapsedMilliseconds, 0, 70);
             }
         }
 

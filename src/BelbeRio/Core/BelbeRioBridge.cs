@@ -106,9 +106,10 @@ namespace BelbeRio.Core
         _running = false;
         return;
       }
-      // A 100 ms timeout lets the loop re-check _running, flush held frames and detect a quiet
-      // port even with no traffic.
+      // A 100 ms timeout lets the loop re-check _running and detect a quiet port even with no
+      // traffic; while a frame is held, the wait ends when the frame is due.
       _receiver.Client.ReceiveTimeout = 100;
+      Socket socket = _receiver.Client;      // kept here, as Close clears _receiver.Client
 
       ExternalSimSender sim = new ExternalSimSender(_settings.SimHubHost, _settings.SimHubPort);
       AccelConditioner accelFilter = new AccelConditioner(_settings.SmoothingTaps, _settings.SpikeMaxHold, 5, 2, 8);
@@ -142,7 +143,11 @@ namespace BelbeRio.Core
       while (_running)
       {
         byte[] data = null;
-        try { data = _receiver.Receive(ref sender); }
+        try
+        {
+          socket.ReceiveTimeout = holdPending ? Math.Max(1, (int)Math.Ceiling((holdUntil - clock.Elapsed.TotalSeconds) * 1000)) : 100;
+          data = _receiver.Receive(ref sender);
+        }
         catch (SocketException) { }       // read timeout — loop and re-check _running
         catch (ObjectDisposedException) { break; }
 

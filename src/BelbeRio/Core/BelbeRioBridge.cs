@@ -123,9 +123,9 @@ namespace BelbeRio.Core
       TelemetryLayout candidate = TelemetryLayout.Unknown;   // a differing format seen once, not yet adopted
       int candidateHits = 0;
       HashSet<int> badSizes = new HashSet<int>();
-      int lastWeapons = 0, lastHits = 0;        // monotonic counters (Expanded slots 13/14)
+      int lastPrimaryShots = 0, lastSecondaryShots = 0;      // monotonic counters (Expanded slots 13/14)
       bool haveEvents = false;
-      double strike = 0, salvo = 0;             // decaying shot impulses from the counters
+      double primaryImpulse = 0, secondaryImpulse = 0;       // decaying shot impulses from the counters
       int lastHitTimerMs = 0, lastCollisionTimerMs = 0;      // Expanded firing/collision timers
       double hitImpulse = 0, collisionImpulse = 0;           // decaying 0..1 impacts
       TelemetryFrame prevEmitted = default(TelemetryFrame), heldFrame = default(TelemetryFrame);
@@ -133,8 +133,8 @@ namespace BelbeRio.Core
       bool holdPending = false;
       double holdUntil = 0;
       // The period starts at 1/33 s, which assumes a 33 Hz feed until real packets refine it.
-      double rate = -1, period = 0.030303030303030304;
-      double lastContent = -1;                               // staleness / replay-resume detection
+      double lastArrival = -1, period = 0.030303030303030304;
+      double frozenSince = -1;                               // staleness / replay-resume detection
       int inputsSince = 0;
       double lastStamp = 0;
 
@@ -192,7 +192,7 @@ namespace BelbeRio.Core
               primed = false;
               holdPending = false;
               haveEvents = false;
-              strike = salvo = 0;
+              primaryImpulse = secondaryImpulse = 0;
               hitImpulse = collisionImpulse = 0;
             }
           }
@@ -215,16 +215,16 @@ namespace BelbeRio.Core
           Connected = true;
 
           // packet rate, smoothed
-          double dt = rate < 0 ? period : Math.Min(0.2, now - rate);
+          double dt = lastArrival < 0 ? period : Math.Min(0.2, now - lastArrival);
           // The smoothed period is an EMA with weight 0.1, and each sample is clamped to 5..100
           // ms; e.g. 30.3 ms with a 50 ms gap gives 32.3 ms.
-          if (rate >= 0) period = 0.9 * period + 0.1 * Math.Max(0.005, Math.Min(0.100, dt));
-          rate = now;
+          if (lastArrival >= 0) period = 0.9 * period + 0.1 * Math.Max(0.005, Math.Min(0.100, dt));
+          lastArrival = now;
 
           // identical content for over 1 s → frozen; flag a session reset on the first changing frame
-          lastContent = (lastBytes != null && SameBytes(lastBytes, data)) ? (lastContent < 0 ? now : lastContent) : -1;
+          frozenSince = (lastBytes != null && SameBytes(lastBytes, data)) ? (frozenSince < 0 ? now : frozenSince) : -1;
           lastBytes = data;
-          bool stale = lastContent >= 0 && now - lastContent > 1.0;
+          bool stale = frozenSince >= 0 && now - frozenSince > 1.0;
           // A reset runs once, on the first fresh packet after a stale or quiet stretch, and then
           // the flag clears.
           if (sessionReset && !stale)
@@ -244,17 +244,17 @@ namespace BelbeRio.Core
           sanitizer.Process(pitch, ref yaw, ref roll, dt);
           if (sanitizer.Guarded) GimbalFrames++;
 
-          // decaying shot impulses: pulse at 1.0 on an event, ~80 ms (primary) / ~250 ms (salvo)
+          // decaying shot impulses: pulse at 1.0 on an event, ~80 ms (primary) / ~250 ms (secondary)
           double decayDt = Math.Min(dt, 0.1);
-          strike *= Math.Exp(-decayDt / _settings.PrimaryImpulseSeconds);
-          salvo *= Math.Exp(-decayDt / _settings.SecondaryImpulseSeconds);
+          primaryImpulse *= Math.Exp(-decayDt / _settings.PrimaryImpulseSeconds);
+          secondaryImpulse *= Math.Exp(-decayDt / _settings.SecondaryImpulseSeconds);
           hitImpulse *= Math.Exp(-decayDt / _settings.HitImpulseSeconds);
           collisionImpulse *= Math.Exp(-decayDt / _settings.CollisionImpulseSeconds);
 
           // Extract expanded firing and collision data
           if (expanded)
           {
-            int weapons = pkt.RawBits[13], hits = pkt.RawBits[14];
+            int primaryShots = pkt.RawBits[13], secondaryShots = pkt.RawBits[14];
             int hitTimerMs = pkt.RawBits[15], collisionTimerMs = pkt.RawBits[16];
             float hitMs = pkt.Raw[17], collisionMs = pkt.Raw[18];
 
@@ -268,23 +268,23 @@ namespace BelbeRio.Core
               // Detect collision events
               if (collisionTimerMs > lastCollisionTimerMs && collisionTimerMs - lastCollisionTimerMs <= 20)
                 collisionImpulse = Math.Max(0.05, Math.Min(1.0, Math.Abs(collisionMs) / _settings.CollisionStrengthRef));
-              if (weapons > lastWeapons && weapons - lastWeapons <= 50) strike = 1.0;
-              if (hits > lastHits && hits - lastHits <= 50) salvo = 1.0;
+              if (primaryShots > lastPrimaryShots && primaryShots - lastPrimaryShots <= 50) primaryImpulse = 1.0;
+              if (secondaryShots > lastSecondaryShots && secondaryShots - lastSecondaryShots <= 50) secondaryImpulse = 1.0;
             }
-            lastWeapons = weapons; lastHits = hits;
+            lastPrimaryShots = primaryShots; lastSecondaryShots = secondaryShots;
             lastHitTimerMs = hitTimerMs; lastCollisionTimerMs = collisionTimerMs;
             haveEvents = true;
           }
           // counters exist only in the Expanded layout
-          int weaponCount = expanded ? pkt.RawBits[13] : 0;
-          int hitCount = expanded ? pkt.RawBits[14] : 0;
+          int primaryCount = expanded ? pkt.RawBits[13] : 0;
+          int secondaryCount = expanded ? pkt.RawBits[14] : 0;
 
           TelemetryFrame f = new TelemetryFrame
           {
-            PrimaryCount = weaponCount,
-            PrimaryImpulse = (float)strike,
-            SecondaryCount = hitCount,
-            SecondaryImpulse = (float)salvo,
+            PrimaryCount = primaryCount,
+            PrimaryImpulse = (float)primaryImpulse,
+            SecondaryCount = secondaryCount,
+            SecondaryImpulse = (float)secondaryImpulse,
             HitCount = expanded ? pkt.RawBits[15] : 0,
             HitStrength = expanded ? pkt.Raw[17] : 0,
             HitImpulse = (float)hitImpulse,
@@ -318,7 +318,7 @@ namespace BelbeRio.Core
           inputsSince++;
           Action<TelemetryFrame, bool> cb = FrameReady; if (cb != null) cb(f, sessionReset);
         }
-        else if (!sessionReset && rate >= 0 && now - rate > _settings.StaleSeconds)
+        else if (!sessionReset && lastArrival >= 0 && now - lastArrival > _settings.StaleSeconds)
         {
           // Quiet port: send neutral values, re-handshake next time
           sim.Send(default(TelemetryFrame), true);
@@ -326,7 +326,7 @@ namespace BelbeRio.Core
           primed = false;
           holdPending = false;
           Connected = false;
-          Action<TelemetryFrame, bool> cb2 = FrameReady; if (cb2 != null) cb2(default(TelemetryFrame), true);
+          Action<TelemetryFrame, bool> cb = FrameReady; if (cb != null) cb(default(TelemetryFrame), true);
         }
 
         // rate report

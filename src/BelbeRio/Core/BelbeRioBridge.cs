@@ -12,7 +12,7 @@ namespace BelbeRio.Core
   {
     public int ListenPort = 33001;            // SimRacingStudio stats feed
     public string SimHubHost = "127.0.0.1";
-    public int SimHubPort = 30777;
+    public int SimHubPort = ExternalSimSender.DefaultPort;
     /// <summary>
     /// Tilt roll replaces the raw roll that the game delivers.
     /// </summary>
@@ -133,7 +133,7 @@ namespace BelbeRio.Core
       bool holdPending = false;
       double holdUntil = 0;
       // The period starts at 1/33 s, which assumes a 33 Hz feed until real packets refine it.
-      double lastArrival = -1, period = 0.030303030303030304;
+      double lastArrival = -1, period = 1.0 / 33;
       double frozenSince = -1;                               // staleness / replay-resume detection
       int inputsSince = 0;
       double lastStamp = 0;

@@ -106,9 +106,6 @@ namespace BelbeRio.Core
         _running = false;
         return;
       }
-      // A 100 ms timeout lets the loop re-check _running and detect a quiet port even with no
-      // traffic; while a frame is held, the wait ends when the frame is due.
-      _receiver.Client.ReceiveTimeout = 100;
       Socket socket = _receiver.Client;      // kept here, as Close clears _receiver.Client
 
       ExternalSimSender sim = new ExternalSimSender(_settings.SimHubHost, _settings.SimHubPort);
@@ -145,6 +142,8 @@ namespace BelbeRio.Core
         byte[] data = null;
         try
         {
+          // A 100 ms timeout lets the loop re-check _running and detect a quiet port even with no
+          // traffic; while a frame is held, the wait ends when the frame is due.
           socket.ReceiveTimeout = holdPending ? Math.Max(1, (int)Math.Ceiling((holdUntil - clock.Elapsed.TotalSeconds) * 1000)) : 100;
           data = _receiver.Receive(ref sender);
         }
